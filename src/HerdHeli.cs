@@ -682,8 +682,8 @@ namespace Skyherd
 
         bool CanSpeak()
         {
-            // Only the Chopper kind has a pilot, and the config setting can switch the voice off.
-            return Transport != null && Transport.Kind == TransportKind.Chopper && SkyherdPlugin.PilotVoice != null && SkyherdPlugin.PilotVoice.Value;
+            // Only the wagon kind has a pilot, and the config setting can switch the voice off.
+            return Transport != null && Transport.Kind == HerdKind.Wagon && SkyherdPlugin.PilotVoice != null && SkyherdPlugin.PilotVoice.Value;
         }
 
         void PilotSay(string[] pool, bool force = false)

@@ -46,14 +46,14 @@ namespace Skyherd
             if (Transport == null) Transport = GetComponentInParent<HerdTransport>();
             if (Transport == null) return false;
             Player p = user as Player;
-            // The alternate use stokes the transport; the normal use toggles follow on a chopper
+            // The alternate use stokes the transport; the normal use toggles follow on a wagon
             // and announces status on anything else.
             if (alt)
             {
                 Transport.TryStoke(p);
                 return true;
             }
-            if (Transport.Kind == TransportKind.Chopper) Transport.ToggleFollow(p);
+            if (Transport.Kind == HerdKind.Wagon) Transport.ToggleFollow(p);
             else Transport.AnnounceStatus(p);
             return true;
         }
