@@ -105,9 +105,11 @@ namespace Skyherd
                 {
                     vertices.Add(new Vector3(p.X, p.Y, p.Z));
                 }
-                foreach (uint index in primitive.GetIndices())
+                // A primitive without indices draws its vertices in order.
+                IList<uint> indices = primitive.GetIndices();
+                for (int i = 0; i < (indices != null ? indices.Count : vertices.Count - first); i++)
                 {
-                    triangles.Add(first + (int)index);
+                    triangles.Add(first + (indices != null ? (int)indices[i] : i));
                 }
             }
 

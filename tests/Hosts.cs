@@ -41,7 +41,7 @@ namespace Skyherd.Tests
             File.WriteAllText(ConfigPath(dir), Regex.Replace(text, "^" + key + " = .*$", key + " = " + value, RegexOptions.Multiline));
         }
 
-        // Runs the host on these commands and returns all it printed.
+        // Runs the host on these commands and returns all it printed, which holds no error.
         public static string Run(string dir, params string[] commands)
         {
             string script = Path.Combine(dir, "script.txt");
@@ -54,6 +54,7 @@ namespace Skyherd.Tests
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
+                Assert.DoesNotContain("[Error", output);
                 return output;
             }
         }
@@ -103,6 +104,7 @@ namespace Skyherd.Tests
             {
                 System.Console.SetOut(before);
             }
+            Assert.DoesNotContain("[Error", output.ToString());
             return output.ToString();
         }
     }
