@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using BepInEx.Configuration;
 using UnityEngine;
 
 namespace Skyherd
@@ -42,7 +43,6 @@ namespace Skyherd
         bool m_hasLook;
         Bounds m_solid;                // the source prefab's solid box colliders
         bool m_hasSolid;
-        BoxCollider m_bodyBox;         // added only when the source has no solid collider
         GameObject m_model;            // wagon or hull model, when one lies beside the DLL
         Bounds m_modelRaw;
         Bounds m_body;
@@ -184,6 +184,11 @@ namespace Skyherd
                     break;
                 }
             }
+            // A caged animal whose shown copy went missing is shown again.
+            for (int i = 0; i < CageCount; i++)
+            {
+                if (m_slots[i].Occupied && m_shown[i] == null) ShowSlot(i);
+            }
             Follow(dt);
             Dispatch(dt);
         }
@@ -251,7 +256,6 @@ namespace Skyherd
             m_lookRenderers = GetComponentsInChildren<Renderer>(true);
             m_hasLook = Measure(transform, gameObject, true, false, ref m_look);
             m_hasSolid = Measure(transform, gameObject, false, true, ref m_solid);
-            if (!m_hasSolid) m_bodyBox = gameObject.AddComponent<BoxCollider>();
 
             string[] models = wagon
                 ? new string[] { "simple_wagon.glb", "wagon_2.glb", "wagon.glb" }
@@ -344,30 +348,17 @@ namespace Skyherd
         // Every setting the layout reads, so a change can be seen by comparing.
         static void ReadLayout(float[] v)
         {
-            v[0] = SkyherdPlugin.WagonScale.Value;
-            v[1] = SkyherdPlugin.WagonYaw.Value;
-            v[2] = SkyherdPlugin.CageScale.Value;
-            v[3] = SkyherdPlugin.CageSlide.Value;
-            v[4] = SkyherdPlugin.CageForward.Value;
-            v[5] = SkyherdPlugin.CageLift.Value;
-            v[6] = SkyherdPlugin.ShipCageScale.Value;
-            v[7] = SkyherdPlugin.ShipCageSlide.Value;
-            v[8] = SkyherdPlugin.ShipCageForward.Value;
-            v[9] = SkyherdPlugin.ShipCageLift.Value;
-            v[10] = SkyherdPlugin.KnarrLength.Value;
-            v[11] = SkyherdPlugin.DrakkarLength.Value;
-            v[12] = SkyherdPlugin.ShipYaw.Value;
-            v[13] = SkyherdPlugin.MuleScale.Value;
-            v[14] = SkyherdPlugin.MuleYaw.Value;
-            v[15] = SkyherdPlugin.MuleGap.Value;
-            v[16] = SkyherdPlugin.MuleSide.Value;
-            v[17] = SkyherdPlugin.LoxForwardSign.Value;
-            v[18] = SkyherdPlugin.HelicopterLength.Value;
-            v[19] = SkyherdPlugin.HelicopterYaw.Value;
-            v[20] = SkyherdPlugin.HeliHeight.Value;
-            v[21] = SkyherdPlugin.CaptiveScale.Value;
-            v[22] = SkyherdPlugin.CaptiveLift.Value;
-            v[23] = SkyherdPlugin.UseLox.Value ? 1f : 0f;
+            ConfigEntry<float>[] entries = new ConfigEntry<float>[]
+            {
+                SkyherdPlugin.WagonScale, SkyherdPlugin.WagonYaw, SkyherdPlugin.CageScale, SkyherdPlugin.CageSlide,
+                SkyherdPlugin.CageForward, SkyherdPlugin.CageLift, SkyherdPlugin.ShipCageScale, SkyherdPlugin.ShipCageSlide,
+                SkyherdPlugin.ShipCageForward, SkyherdPlugin.ShipCageLift, SkyherdPlugin.KnarrLength, SkyherdPlugin.DrakkarLength,
+                SkyherdPlugin.ShipYaw, SkyherdPlugin.MuleScale, SkyherdPlugin.MuleYaw, SkyherdPlugin.MuleGap, SkyherdPlugin.MuleSide,
+                SkyherdPlugin.LoxForwardSign, SkyherdPlugin.HelicopterLength, SkyherdPlugin.HelicopterYaw, SkyherdPlugin.HeliHeight,
+                SkyherdPlugin.CaptiveScale, SkyherdPlugin.CaptiveLift
+            };
+            for (int i = 0; i < entries.Length; i++) v[i] = entries[i].Value;
+            v[entries.Length] = SkyherdPlugin.UseLox.Value ? 1f : 0f;
         }
 
         // Places and scales every part from the current settings.
@@ -413,12 +404,6 @@ namespace Skyherd
             m_body = body;
             m_floorY = m_model != null || !m_hasSolid ? body.min.y + (m_model != null ? 0.4f : 1f) * body.size.y : m_solid.max.y;
             if (m_hasSolid) m_floorY = Mathf.Max(m_floorY, m_solid.max.y);
-            if (m_bodyBox != null)
-            {
-                float height = Mathf.Max(0.2f, m_floorY - body.min.y);
-                m_bodyBox.center = new Vector3(body.center.x, body.min.y + height * 0.5f, body.center.z);
-                m_bodyBox.size = new Vector3(body.size.x, height, body.size.z);
-            }
 
             // The deck: a walk-on floor over the hull; DeckFloor captures its pose when added.
             if (m_deck != null)
@@ -566,7 +551,7 @@ namespace Skyherd
         static Bounds Raw(GameObject go, Bounds fallback)
         {
             Bounds b = fallback;
-            if (!Measure(go.transform, go, true, true, ref b)) b = fallback;
+            Measure(go.transform, go, true, true, ref b);
             return b;
         }
 
@@ -982,38 +967,25 @@ namespace Skyherd
                 Tell(p, "The boiler is full (" + Whole(m_fuel) + "/" + Num(max) + ").");
                 return;
             }
+            // Coal first, then wood, then a round log.
+            string[] items = new string[] { "Coal", "Wood", "RoundLog" };
+            string[] words = new string[] { "coal", "wood", "a round log" };
             Inventory inventory = p.GetInventory();
-            string burned = null;
-            float gain = 0f;
-            if (inventory != null)
+            int burned = -1;
+            for (int i = 0; i < items.Length && burned < 0 && inventory != null; i++)
             {
-                if (inventory.CountItems("Coal") > 0)
-                {
-                    inventory.RemoveItem("Coal", 1);
-                    burned = "coal";
-                    gain = SkyherdPlugin.CoalFuel.Value;
-                }
-                else if (inventory.CountItems("Wood") > 0)
-                {
-                    inventory.RemoveItem("Wood", 1);
-                    burned = "wood";
-                    gain = SkyherdPlugin.WoodFuel.Value;
-                }
-                else if (inventory.CountItems("RoundLog") > 0)
-                {
-                    inventory.RemoveItem("RoundLog", 1);
-                    burned = "a round log";
-                    gain = SkyherdPlugin.WoodFuel.Value;
-                }
+                if (inventory.CountItems(items[i]) > 0) burned = i;
             }
-            if (burned == null)
+            if (burned < 0)
             {
                 Tell(p, "You need coal or wood to stoke the boiler.");
                 return;
             }
+            inventory.RemoveItem(items[burned], 1);
+            float gain = burned == 0 ? SkyherdPlugin.CoalFuel.Value : SkyherdPlugin.WoodFuel.Value;
             m_fuel = Mathf.Min(max, m_fuel + gain);
             Save();
-            Tell(p, "Stoked the boiler with " + burned + ": fuel " + Whole(m_fuel) + "/" + Num(max) + ".");
+            Tell(p, "Stoked the boiler with " + words[burned] + ": fuel " + Whole(m_fuel) + "/" + Num(max) + ".");
         }
 
         // Sets the caged animal down beside the pen as a live tame and empties the slot.

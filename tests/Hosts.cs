@@ -90,15 +90,23 @@ namespace Skyherd.Tests
         // Runs host commands here and returns what they printed.
         public string Run(params string[] commands)
         {
-            TextWriter before = System.Console.Out;
-            StringWriter output = new StringWriter();
-            System.Console.SetOut(output);
-            try
+            return Capture(() =>
             {
                 foreach (string command in commands)
                 {
                     Session.Run(command);
                 }
+            });
+        }
+
+        public string Capture(Action action)
+        {
+            TextWriter before = System.Console.Out;
+            StringWriter output = new StringWriter();
+            System.Console.SetOut(output);
+            try
+            {
+                action();
             }
             finally
             {
