@@ -123,6 +123,36 @@ namespace Skyherd.Tests
         }
 
         [Fact]
+        public void ShipLiftWhoseAnimalIsGoneLeavesTheWagonItsAnimal()
+        {
+            Character boar;
+            HerdHeli heli;
+            string said;
+            HerdTransport wagon = Launch(9000f, out boar, out heli, out said);
+            SkyherdPlugin.FetchWagonCages.Value = false;
+            try
+            {
+                m_world.Run("wait 60", "build ELVOTIA_HerdDrakkar 9035 0");
+                HerdHeli shipHeli = HerdTransport.FindNearestShip(HostSession.Ground(9035f, 0f), 3f).GetComponentInChildren<HerdHeli>();
+                GameObject caged = m_world.Session.Nearest("Boar");
+                m_world.Run("press N");
+                for (int i = 0; i < 300 && shipHeli.State != HeliState.FlyOut; i++)
+                {
+                    m_world.Session.Frames(HostSession.FrameTime);
+                }
+                Object.Destroy(caged);
+                said = m_world.Run("wait 60");
+            }
+            finally
+            {
+                SkyherdPlugin.FetchWagonCages.Value = true;
+            }
+            Assert.Contains("[Center] The animal is gone. Coming home.\n", said);
+            Assert.Contains("Cage 1: Boar (level 1, 20/20 hp)", wagon.HoverText(true, 0));
+            Assert.Contains(wagon.GetComponentsInChildren<Character>(), c => c.name == "Boar(Clone)");
+        }
+
+        [Fact]
         public void AnimalDyingBeforeTheHoistSendsTheChopperHomeEmpty()
         {
             Character boar;
