@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 // The plug-in keeps its state in statics and the glb tests put files beside Skyherd.dll.
@@ -41,22 +42,36 @@ namespace Skyherd.Tests
             File.WriteAllText(ConfigPath(dir), Regex.Replace(text, "^" + key + " = .*$", key + " = " + value, RegexOptions.Multiline));
         }
 
+        // The host on this game folder, reading its commands from standard input.
+        public static Process Start(string dir)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
+            start.ArgumentList.Add(dir);
+            return Process.Start(start);
+        }
+
         // Runs the host on these commands and returns all it printed, which holds no error.
         public static string Run(string dir, params string[] commands)
         {
-            string script = Path.Combine(dir, "script.txt");
-            File.WriteAllLines(script, commands);
-            ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
-            start.ArgumentList.Add(dir);
-            start.ArgumentList.Add(script);
-            using (Process process = Process.Start(start))
+            using (Process host = Start(dir))
             {
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                Assert.DoesNotContain("[Error", output);
-                return output;
+                Task<string> output = host.StandardOutput.ReadToEndAsync();
+                return Finish(host, output, commands);
             }
+        }
+
+        // Sends the last commands, closes the input and returns all the host printed.
+        public static string Finish(Process host, Task<string> output, params string[] commands)
+        {
+            foreach (string command in commands)
+            {
+                host.StandardInput.WriteLine(command);
+            }
+            host.StandardInput.Close();
+            host.WaitForExit();
+            Assert.DoesNotContain("[Error", output.Result);
+            return output.Result;
         }
 
         // A model file beside Skyherd.dll for the length of one test.
