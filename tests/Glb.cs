@@ -27,7 +27,7 @@ namespace Skyherd.Tests
                 byte[] data = new byte[part.Xyz.Length * 4];
                 System.Buffer.BlockCopy(part.Xyz, 0, data, 0, data.Length);
                 Accessor positions = model.CreateAccessor();
-                positions.SetVertexData(model.UseBufferView(data), 0, part.Xyz.Length / 3, DimensionType.VEC3, EncodingType.FLOAT, false);
+                positions.SetVertexData(model.UseBufferView(data), 0, part.Xyz.Length / 3, new SharpGLTF.Memory.AttributeFormat(DimensionType.VEC3));
                 Mesh mesh = model.CreateMesh(part.Name);
                 mesh.CreatePrimitive().SetVertexAccessor("POSITION", positions);
                 scene.CreateNode(part.Name).Mesh = mesh;

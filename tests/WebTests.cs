@@ -59,7 +59,7 @@ namespace Skyherd.Tests
                 Assert.Contains("name='MuleGap' value='1.5'", page);
                 Assert.Contains("CageScale: &quot;abc&quot; is not a number.", page);
                 Assert.Contains("name='CageScale' value='0.6'", page);
-                string printed = Hosts.Finish(host, output, "where WagonModel", "where Harness");
+                string printed = Hosts.Finish(host, output, "wait 0.1", "where WagonModel", "where Harness");
                 Assert.Contains("WagonModel at (5.0, -1.3, 0.0)", printed);
                 Assert.Contains("WagonModel at (5.0, -1.8, 0.0)", printed);
                 Assert.Matches(@"Harness at \(5\.0, 0\.3, 3\.9\)[\s\S]*Harness at \(5\.0, 0\.3, 5\.5\)", printed);

@@ -173,9 +173,8 @@ public class Player : Humanoid
     }
 
     // Number of calls, so a test can see the list was refreshed.
-    public int m_piecesListUpdates;
 
-    private void UpdateAvailablePiecesList() { m_piecesListUpdates++; }
+    private void UpdateAvailablePiecesList() { }
 
     public void StopMovement()
     {

@@ -16,7 +16,6 @@ public struct ZDOID
         ID = id;
     }
 
-    public bool IsNone() { return UserID == 0L && ID == 0u; }
     public static bool operator ==(ZDOID a, ZDOID b) { return a.UserID == b.UserID && a.ID == b.ID; }
     public static bool operator !=(ZDOID a, ZDOID b) { return !(a == b); }
     public override bool Equals(object obj) { return obj is ZDOID && (ZDOID)obj == this; }

@@ -68,7 +68,6 @@ public class ItemDrop : MonoBehaviour
     public class ItemData
     {
         public SharedData m_shared = new SharedData();
-        public int m_stack = 1;
     }
 
     public ItemData m_itemData = new ItemData();
@@ -78,12 +77,10 @@ public class Ship : MonoBehaviour
 {
     // Ships whose own Awake ran; the plug-in's patch skips it on a ship without a ZNetView.
     public static int AwakeCount;
-    public bool m_awoken;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
-        m_awoken = true;
         AwakeCount++;
     }
 }

@@ -116,7 +116,6 @@ public static class GameWorld
             1, 5, 6, 1, 6, 2, 2, 6, 7, 2, 7, 3, 3, 7, 4, 3, 4, 0
         };
         mesh.RecalculateBounds();
-        mesh.RecalculateNormals();
         return mesh;
     }
 }

@@ -376,12 +376,6 @@ public class Transform : Component
         return Divide(Quaternion.Inverse(localRotation) * (local - localPosition), localScale);
     }
 
-    public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-
-    public void LookAt(Vector3 target)
-    {
-        if ((target - position).sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(target - position, Vector3.up);
-    }
 
     private static Vector3 Divide(Vector3 a, Vector3 b)
     {

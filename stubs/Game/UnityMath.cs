@@ -40,12 +40,6 @@ public struct Vector3
     }
 
     // Degrees between two directions, 0..180.
-    public static float Angle(Vector3 from, Vector3 to)
-    {
-        float d = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-        return d < 1e-15f ? 0f : (float)Math.Acos(Mathf.Clamp(Dot(from, to) / d, -1f, 1f)) * Mathf.Rad2Deg;
-    }
-
     internal float Axis(int i) { return i == 0 ? x : (i == 1 ? y : z); }
 
     public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
@@ -61,13 +55,6 @@ public struct Vector3
     public override bool Equals(object o) { return o is Vector3 && this == (Vector3)o; }
     public override int GetHashCode() { return HashCode.Combine(x, y, z); }
     public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z); }
-}
-
-public struct Vector2
-{
-    public float x, y;
-
-    public Vector2(float x, float y) { this.x = x; this.y = y; }
 }
 
 // A unit quaternion; Euler angles turn about Z, then X, then Y.
@@ -215,7 +202,6 @@ public static class Mathf
     public static int Clamp(int v, int min, int max) { return v < min ? min : (v > max ? max : v); }
     public static float Clamp01(float v) { return Clamp(v, 0f, 1f); }
     public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
-    public static float LerpAngle(float a, float b, float t) { return a + DeltaAngle(a, b) * Clamp01(t); }
     public static float InverseLerp(float a, float b, float v) { return a != b ? Clamp01((v - a) / (b - a)) : 0f; }
     public static float Repeat(float t, float length) { return Clamp(t - (float)Math.Floor(t / length) * length, 0f, length); }
 
@@ -251,11 +237,8 @@ public static class Mathf
     public static float Atan2(float y, float x) { return (float)Math.Atan2(y, x); }
     public static float Sqrt(float f) { return (float)Math.Sqrt(f); }
     public static float Exp(float f) { return (float)Math.Exp(f); }
-    public static float Sign(float f) { return f >= 0f ? 1f : -1f; }
-    public static float Round(float f) { return (float)Math.Round(f); }
     public static int RoundToInt(float f) { return (int)Math.Round(f); }
     public static int FloorToInt(float f) { return (int)Math.Floor(f); }
-    public static int CeilToInt(float f) { return (int)Math.Ceiling(f); }
 }
 
 // An axis-aligned box.
@@ -315,8 +298,7 @@ public struct Color
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
-    public static readonly Color white = new Color(1f, 1f, 1f), black = new Color(0f, 0f, 0f), red = new Color(1f, 0f, 0f);
-    public static readonly Color green = new Color(0f, 1f, 0f), gray = new Color(0.5f, 0.5f, 0.5f), clear = new Color(0f, 0f, 0f, 0f);
+    public static readonly Color white = new Color(1f, 1f, 1f);
 }
 
 public struct Rect
@@ -326,13 +308,11 @@ public struct Rect
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
 }
 
-// Seeded, so runs repeat; InitState restarts the sequence.
+// Seeded, so runs repeat.
 public static class Random
 {
     private static System.Random s_rng = new System.Random(12345);
 
-    public static void InitState(int seed) { s_rng = new System.Random(seed); }
-    public static float value { get { return (float)s_rng.NextDouble(); } }
 
     // Max is exclusive; an empty range gives min.
     public static int Range(int min, int max) { return max > min ? s_rng.Next(min, max) : min; }

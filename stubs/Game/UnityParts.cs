@@ -44,7 +44,6 @@ public class Rigidbody : Component
 {
     public bool isKinematic;
     public bool useGravity = true;
-    public float mass = 1f;
     public float sleepThreshold = 0.005f;
 
     public Vector3 linearVelocity { get; set; }
@@ -58,14 +57,12 @@ public class Rigidbody : Component
 // The arrays are copied in and out, as the engine does.
 public class Mesh : Object
 {
-    private Vector3[] m_vertices = new Vector3[0], m_normals = new Vector3[0];
+    private Vector3[] m_vertices = new Vector3[0];
     private int[] m_triangles = new int[0];
 
     public Bounds bounds { get; set; }
     public Vector3[] vertices { get { return (Vector3[])m_vertices.Clone(); } set { m_vertices = (Vector3[])value.Clone(); } }
-    public Vector3[] normals { get { return (Vector3[])m_normals.Clone(); } set { m_normals = (Vector3[])value.Clone(); } }
     public int[] triangles { get { return (int[])m_triangles.Clone(); } set { m_triangles = (int[])value.Clone(); } }
-    public int vertexCount { get { return m_vertices.Length; } }
 
     public void RecalculateBounds()
     {
@@ -74,28 +71,11 @@ public class Mesh : Object
         bounds = b;
     }
 
-    // Each vertex gets the normalized sum of its triangles' area-weighted normals.
-    public void RecalculateNormals()
-    {
-        Vector3[] n = new Vector3[m_vertices.Length];
-        for (int i = 0; i + 2 < m_triangles.Length; i += 3)
-        {
-            int a = m_triangles[i], b = m_triangles[i + 1], c = m_triangles[i + 2];
-            Vector3 face = Vector3.Cross(m_vertices[b] - m_vertices[a], m_vertices[c] - m_vertices[a]);
-            n[a] += face;
-            n[b] += face;
-            n[c] += face;
-        }
-        for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-        m_normals = n;
-    }
-
     // The arrays are never changed in place, so the copy may share them.
     internal Mesh Copy(string newName)
     {
         Mesh m = new Mesh { name = newName, bounds = bounds };
         m.m_vertices = m_vertices;
-        m.m_normals = m_normals;
         m.m_triangles = m_triangles;
         return m;
     }
@@ -105,16 +85,12 @@ public class MeshFilter : Component
 {
     public Mesh sharedMesh;
 
-    public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
 }
 
 public class Renderer : Component
 {
     public bool enabled = true;
-    public Material[] sharedMaterials = new Material[0];
-
-    public Material sharedMaterial { get { return sharedMaterials.Length > 0 ? sharedMaterials[0] : null; } set { sharedMaterials = new[] { value }; } }
-    public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
+    public Material sharedMaterial;
 
     // World box of the MeshFilter's mesh, or an empty box at the position.
     public Bounds bounds
@@ -171,10 +147,8 @@ public class Material : Object
         m_colors = new Dictionary<string, Color>(source.m_colors);
     }
 
-    public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
     public bool HasProperty(string property) { return property == "_Color" || property == "_MainTex"; }
     public void SetColor(string property, Color value) { m_colors[property] = value; }
-    public Color GetColor(string property) { return m_colors.TryGetValue(property, out Color c) ? c : Color.white; }
 }
 
 public class Shader : Object
