@@ -259,7 +259,7 @@ namespace Skyherd
 
             string[] models = wagon
                 ? new string[] { "simple_wagon.glb", "wagon_2.glb", "wagon.glb" }
-                : new string[] { Kind == HerdKind.Knarr ? "knarr.glb" : "drakkar.glb", "falt_ship.glb", "ship_nocage.glb", "ship.glb" };
+                : new string[] { Kind == HerdKind.Knarr ? "knarr.glb" : "drakkar.glb", "ship.glb" };
             m_model = LoadFirst(models);
             if (m_model != null)
             {
