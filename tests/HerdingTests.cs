@@ -19,15 +19,20 @@ namespace Skyherd.Tests
         }
 
         [Fact]
-        public void MarkingRefusesWithoutATameACageFuelOrAPenNearby()
+        public void MarkingRefusesWithoutATameACageFuelRangeOrAPenNearby()
         {
-            string output = Hosts.Run(Hosts.NewGame("[5 - Cages]\nWagonCages = 1\n"), "build ELVOTIA_HerdWagon 5 0",
+            string output = Hosts.Run(Hosts.NewGame("[3 - Animals]\nPickupRange = 20\nPickupRangeRaised = true\n[5 - Cages]\nWagonCages = 1\n"),
+                "build ELVOTIA_HerdWagon 5 0", "press H alt",
                 "spawn Boar 20 0", "look Boar", "press H",
-                "spawn Boar 15 5 tame", "look Boar", "press H",
-                "spawn Wolf 12 -5 tame", "look Wolf", "press H",
+                "spawn Boar 15 5 tame", "look Boar", "press H", "press H",
+                "spawn Wolf 30 -5 tame", "look Wolf", "press H",
+                "spawn Boar 8 -6 tame", "look Boar", "press H",
                 "goto 60 0", "look Wolf", "press H", "wait 2");
+            Assert.Contains("[Center] No tamed animals to mark within 25 m.\n", output);
             Assert.Contains("[Center] Look at a tamed animal to mark it.\n", output);
             Assert.Contains("[Center] Marked Boar for the Herd Wagon. The boiler needs fuel to launch (0/8): stoke it with coal or wood.\n", output);
+            Assert.Contains("[Center] Boar is already marked.\n", output);
+            Assert.Contains("[Center] Wolf is too far from the Herd Wagon.\n", output);
             Assert.Contains("[Center] No free cage in the Herd Wagon.\n", output);
             Assert.Contains("[Center] No Skyherd pen close enough.\n", output);
             Assert.DoesNotContain("lifting off", output);
