@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Character : MonoBehaviour, Hoverable
+public class Character : MonoBehaviour
 {
     private static readonly List<Character> s_characters = new List<Character>();
 
@@ -128,11 +128,6 @@ public class Character : MonoBehaviour, Hoverable
         string text = tame != null ? tame.GetText() : "";
         return string.IsNullOrEmpty(text) ? m_name : text;
     }
-
-    public string GetHoverText()
-    {
-        return GetHoverName() + (IsTamed() ? " (tame)" : "") + " level " + GetLevel() + ", health " + Mathf.RoundToInt(GetHealth()) + "/" + Mathf.RoundToInt(GetMaxHealth());
-    }
 }
 
 public class Humanoid : Character
@@ -171,8 +166,6 @@ public class Player : Humanoid
             Message(MessageHud.MessageType.TopLeft, "New piece: " + piece.m_name);
         }
     }
-
-    // Number of calls, so a test can see the list was refreshed.
 
     private void UpdateAvailablePiecesList() { }
 

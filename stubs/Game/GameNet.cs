@@ -69,12 +69,6 @@ public class ZDOMan
         return zdo;
     }
 
-    public ZDO GetZDO(ZDOID id)
-    {
-        ZDO zdo;
-        return m_zdos.TryGetValue(id, out zdo) ? zdo : null;
-    }
-
     public void DestroyZDO(ZDO zdo)
     {
         if (zdo != null)
@@ -82,8 +76,6 @@ public class ZDOMan
             m_zdos.Remove(zdo.m_uid);
         }
     }
-
-    public int Count { get { return m_zdos.Count; } }
 
     // Format, one ZDO a block: "zdo<TAB>user<TAB>id<TAB>prefab<TAB>px py pz<TAB>rx ry rz rw", then
     // one "s|f|i|b<TAB>key<TAB>value" line a value, then "end". Only persistent ZDOs are written.

@@ -41,7 +41,6 @@ public class Piece : MonoBehaviour
 
 public class CraftingStation : MonoBehaviour
 {
-    public string m_name = "";
 }
 
 public class PieceTable : MonoBehaviour
@@ -91,7 +90,6 @@ public class Vagon : MonoBehaviour
 
 public class Container : MonoBehaviour
 {
-    public string m_name = "";
 }
 
 public class ObjectDB

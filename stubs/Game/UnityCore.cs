@@ -376,7 +376,6 @@ public class Transform : Component
         return Divide(Quaternion.Inverse(localRotation) * (local - localPosition), localScale);
     }
 
-
     private static Vector3 Divide(Vector3 a, Vector3 b)
     {
         return new Vector3(b.x != 0f ? a.x / b.x : 0f, b.y != 0f ? a.y / b.y : 0f, b.z != 0f ? a.z / b.z : 0f);
