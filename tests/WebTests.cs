@@ -1,8 +1,10 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -42,10 +44,16 @@ namespace Skyherd.Tests
             using (Hosts.Model("wagon.glb", new Glb.Part("bed", -0.5f, 0.5f, -0.5f, 0.5f, 1.5f, 0.5f, 0.5f, 0.5f, 0.5f)))
             using (Process host = Hosts.Start(dir))
             {
-                Task<string> output = host.StandardOutput.ReadToEndAsync();
                 host.StandardInput.WriteLine("build ELVOTIA_HerdWagon 5 0");
                 host.StandardInput.WriteLine("where WagonModel");
                 host.StandardInput.WriteLine("where Harness");
+                // The page is asked for once the wagon stands.
+                string printed = "";
+                while (!printed.Contains("Harness at"))
+                {
+                    printed += host.StandardOutput.ReadLine() + "\n";
+                }
+                Task<string> output = host.StandardOutput.ReadToEndAsync();
                 string page = Ask(host, "8796");
                 Assert.Contains("<a class='here' href='http://127.0.0.1:8795/'>Skyherd</a>", page);
                 foreach (string field in new[] { "WagonScale' value='3'", "MuleScale' value='3'", "MuleGap' value='0.4'", "CageScale' value='0.6'",
@@ -59,10 +67,9 @@ namespace Skyherd.Tests
                 Assert.Contains("name='MuleGap' value='1.5'", page);
                 Assert.Contains("CageScale: &quot;abc&quot; is not a number.", page);
                 Assert.Contains("name='CageScale' value='0.6'", page);
-                string printed = Hosts.Finish(host, output, "wait 0.1", "where WagonModel", "where Harness");
-                Assert.Contains("WagonModel at (5.0, -1.3, 0.0)", printed);
-                Assert.Contains("WagonModel at (5.0, -1.8, 0.0)", printed);
-                Assert.Matches(@"Harness at \(5\.0, 0\.3, 3\.9\)[\s\S]*Harness at \(5\.0, 0\.3, 5\.5\)", printed);
+                printed += Hosts.Finish(host, output, "wait 0.1", "where WagonModel", "where Harness");
+                Assert.Equal("WagonModel at (5.0, -1.3, 0.0)|Harness at (5.0, 0.3, 3.9)|WagonModel at (5.0, -1.8, 0.0)|Harness at (5.0, 0.3, 5.5)",
+                    string.Join("|", Regex.Matches(printed, "^(WagonModel|Harness) at .*$", RegexOptions.Multiline).Select(m => m.Value)));
             }
             Assert.Equal("4", Hosts.Setting(dir, "WagonScale"));
             Assert.Equal("1.5", Hosts.Setting(dir, "MuleGap"));
