@@ -30,15 +30,13 @@ public static class GameWorld
         chest.GetComponent<Piece>().m_category = Piece.PieceCategory.Furniture;
         chest.GetComponent<Piece>().m_resources = new Piece.Requirement[] { Cost("Wood", 10) };
 
-        GameObject pieceCart = MakePiece("piece_cart", "Cart", new Vector3(2f, 1.2f, 3f));
-        pieceCart.AddComponent<Vagon>();
-        pieceCart.AddComponent<Container>();
-        pieceCart.AddComponent<Rigidbody>();
-
-        GameObject cart = MakePiece("Cart", "Cart", new Vector3(2f, 1.2f, 3f));
-        cart.AddComponent<Vagon>();
-        cart.AddComponent<Container>();
-        cart.AddComponent<Rigidbody>();
+        foreach (string name in new[] { "piece_cart", "Cart" })
+        {
+            GameObject cart = MakePiece(name, "Cart", new Vector3(2f, 1.2f, 3f));
+            cart.AddComponent<Vagon>();
+            cart.AddComponent<Container>();
+            cart.AddComponent<Rigidbody>();
+        }
 
         GameObject ship = MakePiece("VikingShip", "Longship", new Vector3(4.5f, 2f, 18f));
         ship.AddComponent<Rigidbody>();

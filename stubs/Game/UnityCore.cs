@@ -390,7 +390,6 @@ public static class EngineLoop
     public static void Frame(float dt)
     {
         Time.deltaTime = Time.fixedDeltaTime = dt;
-        Time.time += dt;
         List<Component> live = Component.s_live.FindAll(c => c.m_awoken && c is MonoBehaviour);
         foreach (string method in new[] { "Update", "LateUpdate", "FixedUpdate", "OnGUI" })
         {

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: colliders, bodies, meshes, renderers, lights, materials, camera, physics, input, GUI, time, log.
+// Stand-in for the Unity engine: colliders, bodies, meshes, renderers, lights, materials, camera, physics, input, GUI and time.
 using System;
 using System.Collections.Generic;
 
@@ -36,7 +36,6 @@ public class BoxCollider : Collider
 public class Collision
 {
     public Collider collider { get; set; }
-    public GameObject gameObject { get { return collider != null ? collider.gameObject : null; } }
 }
 
 // Keeps its settings only: nothing is simulated.
@@ -84,7 +83,6 @@ public class Mesh : Object
 public class MeshFilter : Component
 {
     public Mesh sharedMesh;
-
 }
 
 public class Renderer : Component
@@ -205,11 +203,6 @@ public static class Physics
 {
     private static readonly HashSet<(int, int)> s_ignored = new HashSet<(int, int)>();
 
-    public static RaycastHit[] RaycastAll(Ray ray, float maxDistance)
-    {
-        return RaycastAll(ray, maxDistance, ~0, QueryTriggerInteraction.UseGlobal);
-    }
-
     // Every enabled collider on an active object that the ray enters within maxDistance, unsorted.
     public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
     {
@@ -288,12 +281,5 @@ public static class Time
 {
     public static float deltaTime { get; internal set; } = 0.02f;
     public static float fixedDeltaTime { get; set; } = 0.02f;
-    public static float time { get; internal set; }
 }
 
-public static class Debug
-{
-    public static void Log(object message) { System.Console.Out.WriteLine("[Info   :Unity] " + message); }
-    public static void LogWarning(object message) { System.Console.Out.WriteLine("[Warning:Unity] " + message); }
-    public static void LogError(object message) { System.Console.Out.WriteLine("[Error  :Unity] " + message); }
-}
