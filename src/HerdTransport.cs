@@ -1033,7 +1033,6 @@ namespace Skyherd
                 text = "The wagon follows you.";
             }
             Tell(p, text);
-            AnnounceStatus(p);
         }
 
         public bool IsFollowing()
