@@ -468,7 +468,7 @@ namespace Skyherd
             // A loaded chopper flies at three quarters of the configured speed.
             float speed = SkyherdPlugin.FlightSpeed.Value * (carrying ? 0.75f : 1f);
             Vector3 p = Vector3.MoveTowards(transform.position, m_aim, speed * dt);
-            Face(p - transform.position, dt);
+            Face(m_aim - transform.position, dt);
             transform.position = p;
         }
 
@@ -486,8 +486,8 @@ namespace Skyherd
         void Face(Vector3 velocity, float dt)
         {
             velocity.y = 0f;
-            // Horizontal motion under 0.2 units keeps the current heading, so hovering does not
-            // spin the hull.
+            // An aim under 0.2 units away horizontally keeps the current heading, so hovering does
+            // not spin the hull.
             if (velocity.sqrMagnitude < 0.04f) return;
             Quaternion want = Quaternion.LookRotation(velocity.normalized, Vector3.up) * Quaternion.Euler(0f, YawOffset, 0f);
             transform.rotation = Quaternion.RotateTowards(transform.rotation, want, 140f * dt);

@@ -102,6 +102,20 @@ namespace Skyherd.Tests
         }
 
         [Fact]
+        public void ChopperTurnsTowardItsFlightAtSixtyFramesASecond()
+        {
+            Character boar;
+            HerdHeli heli;
+            string said;
+            Launch(10000f, out boar, out heli, out said);
+            for (int i = 0; i < 600 && heli.State != HeliState.Hoist; i++)
+            {
+                EngineLoop.Frame(1f / 60f);
+            }
+            Assert.Equal(0f, Mathf.DeltaAngle(heli.transform.eulerAngles.y, 90f + heli.YawOffset), 1);
+        }
+
+        [Fact]
         public void ReleasedAnimalStandsBesideThePenWithItsHealthLevelAndName()
         {
             m_world.Run("goto 4000 0", "spawn Boar 4020 0 tame");
