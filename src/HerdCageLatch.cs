@@ -28,11 +28,12 @@ namespace Skyherd
 
         /// <summary>
         /// Alt-use calls TryStoke; a normal use releases this latch's slot. Both report handled
-        /// once Transport is set, and player is null when the user is not a Player.
+        /// once Transport is set, and player is null when the user is not a Player. The repeats
+        /// of a held key do nothing.
         /// </summary>
         public bool Interact(Humanoid user, bool hold, bool alt)
         {
-            if (Transport == null)
+            if (Transport == null || hold)
             {
                 return false;
             }

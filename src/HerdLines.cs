@@ -41,6 +41,8 @@ namespace Skyherd
 
         public bool Interact(Humanoid user, bool hold, bool alt)
         {
+            // A held key repeats the call; only the first press acts.
+            if (hold) return false;
             // An unassigned console finds its transport among its parents the first time it is
             // used.
             if (Transport == null) Transport = GetComponentInParent<HerdTransport>();

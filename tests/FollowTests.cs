@@ -66,7 +66,7 @@ namespace Skyherd.Tests
         public void WagonDrivesAfterThePlayerStopsBehindAndStaysWhenToggled()
         {
             HerdTransport pen = Wagon(6000f);
-            Assert.True(pen.IsFollowing());
+            Assert.True(pen.GetComponentInChildren<HerdConsole>().Interact(m_world.Session.Player, true, false) == false && pen.IsFollowing());
             m_world.Run("goto 6060 0");
             Assert.Equal(SkyherdPlugin.FollowSpeed.Value, Drive(pen), 2);
             Vector3 gap = m_world.Session.Player.transform.position - pen.transform.position;

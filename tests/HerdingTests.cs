@@ -129,6 +129,7 @@ namespace Skyherd.Tests
             string said;
             HerdTransport pen = Launch(4000f, out caged, out heli, out said);
             m_world.Run("wait 60", "look Boar", "hover");
+            Assert.False(pen.GetComponentInChildren<HerdCageLatch>().Interact(m_world.Session.Player, true, false));
             Assert.Contains("Cage 1: Bo (Boar, level 2, 12/40 hp)", pen.HoverText(true, 0));
 
             said = m_world.Run("use", "look Cage", "use");
