@@ -47,7 +47,7 @@ namespace Skyherd
             new PieceSpec
             {
                 PrefabName = "ELVOTIA_HerdWagon",
-                Sources = new string[] { "piece_chest_wood", "piece_cart", "Cart" },
+                Sources = new string[] { "piece_cart", "Cart", "piece_chest_wood" },
                 Display = "Herd Wagon",
                 Description = "A mule-drawn pen with four cages and a helicopter. It lifts tamed animals aboard and burns coal or wood while flying.",
                 Kind = HerdKind.Wagon,

@@ -16,6 +16,7 @@ namespace Skyherd.Tests
             string output = Hosts.Run(dir, "pieces", "build ELVOTIA_HerdWagon 5 0", "where ELVOTIA_HerdWagon");
 
             Assert.Contains("[Info   :Skyherd] Skyherd v0.1.0 loaded.", output);
+            Assert.Contains("[Info   :Skyherd] Skyherd: cloned Herd Wagon from piece_cart with 4 cages.", output);
             Assert.Contains("[Piece] ELVOTIA | Herd Wagon | ELVOTIA_HerdWagon | FineWood x20, BronzeNails x10, DeerHide x6, SurtlingCore x1", output);
             Assert.Contains("[Piece] ELVOTIA | Herd Drakkar | ELVOTIA_HerdDrakkar | FineWood x40, Iron x20, ElderBark x20, DeerHide x10", output);
             Assert.Contains("[TopLeft] New piece: Herd Wagon", output);
