@@ -307,8 +307,8 @@ namespace Skyherd
                         float eased = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((m_stateTime - m_winchStart) / 4.6f));
                         // A passenger hangs 2.4 units below the hull; an animal hangs at the
                         // transport's own hang offset.
-                        Vector3 warm = m_passenger ? Vector3.down * 2.4f : Transport.CarryHangOffset;
-                        SetPayload(Vector3.Lerp(m_winchFrom, warm, eased));
+                        Vector3 hang = m_passenger ? Vector3.down * 2.4f : Transport.CarryHangOffset;
+                        SetPayload(Vector3.Lerp(m_winchFrom, hang, eased));
                         SetSling(true, PayloadPoint());
                         if (eased >= 1f)
                         {
@@ -483,13 +483,13 @@ namespace Skyherd
             transform.position = p;
         }
 
-        void Face(Vector3 velocity, float dt)
+        void Face(Vector3 toAim, float dt)
         {
-            velocity.y = 0f;
+            toAim.y = 0f;
             // An aim under 0.2 units away horizontally keeps the current heading, so hovering does
             // not spin the hull.
-            if (velocity.sqrMagnitude < 0.04f) return;
-            Quaternion want = Quaternion.LookRotation(velocity.normalized, Vector3.up) * Quaternion.Euler(0f, YawOffset, 0f);
+            if (toAim.sqrMagnitude < 0.04f) return;
+            Quaternion want = Quaternion.LookRotation(toAim.normalized, Vector3.up) * Quaternion.Euler(0f, YawOffset, 0f);
             transform.rotation = Quaternion.RotateTowards(transform.rotation, want, 140f * dt);
         }
 

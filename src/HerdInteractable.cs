@@ -66,15 +66,15 @@ namespace Skyherd
         /// </summary>
         public static HerdPassenger Attach(Player player, Transform heli)
         {
-            HerdPassenger record = player.GetComponent<HerdPassenger>();
-            if (record == null)
+            HerdPassenger passenger = player.GetComponent<HerdPassenger>();
+            if (passenger == null)
             {
-                record = player.gameObject.AddComponent<HerdPassenger>();
+                passenger = player.gameObject.AddComponent<HerdPassenger>();
             }
-            record.Target = heli;
-            record.WorldOffset = player.transform.position - heli.position;
-            record.Place(player.transform.position);
-            return record;
+            passenger.Target = heli;
+            passenger.WorldOffset = player.transform.position - heli.position;
+            passenger.Place(player.transform.position);
+            return passenger;
         }
 
         /// <summary>
@@ -155,8 +155,8 @@ namespace Skyherd
         /// </summary>
         private static bool Prefix(Character __instance)
         {
-            HerdPassenger record = __instance.GetComponent<HerdPassenger>();
-            return record == null || record.Target == null;
+            HerdPassenger passenger = __instance.GetComponent<HerdPassenger>();
+            return passenger == null || passenger.Target == null;
         }
     }
 }

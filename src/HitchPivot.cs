@@ -18,16 +18,16 @@ namespace Skyherd
 
         private void LateUpdate()
         {
-            HerdTransport bus = GetComponentInParent<HerdTransport>();
+            HerdTransport transport = GetComponentInParent<HerdTransport>();
 
             // The fallback of 40 degrees applies when the config entry is not bound.
             float max = SkyherdPlugin.HitchAngle != null ? SkyherdPlugin.HitchAngle.Value : 40f;
             float target = 0f;
             // Below a travel speed of 0.3, or a hitch angle of 1 degree or less, the target stays
             // straight ahead.
-            if (bus != null && bus.IsFollowing() && bus.TravelSpeed > 0.3f && max > 1f)
+            if (transport != null && transport.IsFollowing() && transport.TravelSpeed > 0.3f && max > 1f)
                 target = Mathf.Clamp(
-                    Mathf.DeltaAngle(bus.transform.eulerAngles.y, bus.LeadYaw), -max, max);
+                    Mathf.DeltaAngle(transport.transform.eulerAngles.y, transport.LeadYaw), -max, max);
 
             // At 160 degrees per second a full 40 degree swing takes 0.25 s.
             m_angle = Mathf.MoveTowardsAngle(m_angle, target, 160f * Time.deltaTime);
@@ -56,7 +56,7 @@ namespace Skyherd
             float hereY;
             // The tilt below still applies when only this centre sample fails, as long as both
             // slope samples succeed.
-            bool heldFloor = ZoneSystem.instance.GetGroundHeight(harness.position, out hereY);
+            bool here = ZoneSystem.instance.GetGroundHeight(harness.position, out hereY);
             float aheadY, behindY;
             bool ahead = ZoneSystem.instance.GetGroundHeight(
                 harness.position + fwd * half, out aheadY);
@@ -70,7 +70,7 @@ namespace Skyherd
                 harness.localRotation = Quaternion.Euler(Mathf.Clamp(grade, -18f, 18f), 0f, 0f);
             }
 
-            if (!heldFloor)
+            if (!here)
                 return;
 
             // The lowest point of the harness's rendered geometry is set on the ground;

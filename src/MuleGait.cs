@@ -120,8 +120,8 @@ namespace Skyherd
         {
             if (m_mesh == null || m_rest == null)
                 return;
-            HerdTransport bus = GetComponentInParent<HerdTransport>();
-            float speed = bus != null ? bus.TravelSpeed : 0f;
+            HerdTransport transport = GetComponentInParent<HerdTransport>();
+            float speed = transport != null ? transport.TravelSpeed : 0f;
 
             // Eased in and out rather than switched, so she goes from standing to
             // walking smoothly.
